@@ -5,6 +5,7 @@ using System.IO;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Text;
+using System.Globalization;
 
 namespace FFFileTime
 {
@@ -95,8 +96,8 @@ namespace FFFileTime
             get { return _exifTime; }
             set
             {
-                // Capture the modified time before the rewrite, because saving the image replaces
-                // the file and would otherwise stamp it with the current time.
+                // Capture the modified time before the rewrite, because writing the file back
+                // would otherwise stamp it with the current time.
                 _file.Refresh();
                 DateTime lastWrite = _file.LastWriteTime;
                 _exifTime = value;
@@ -141,8 +142,8 @@ namespace FFFileTime
 
         private void StoreExifTime(DateTime time)
         {
-            // The whole file is copied into memory first so the image can be saved back over the
-            // same path; GDI+ keeps the source stream in use while the Image is alive.
+            // The whole file is copied into memory first so it can be written back over the same
+            // path; GDI+ keeps the source stream in use while the Image is alive.
             MemoryStream buffer = new MemoryStream();
             using (FileStream inputStream = _file.OpenRead())
             {
@@ -158,6 +159,8 @@ namespace FFFileTime
                     }
                 } while (read > 0);
                 inputStream.Close();
+                // Decode the copy from its start
+                buffer.Position = 0;
                 // Modify image in memory
                 using (Image image = Image.FromStream(buffer, true, false))
                 {
@@ -175,9 +178,18 @@ namespace FFFileTime
                         }
                         catch { }
                     }
-                    // If neither tag exists, both stores fail silently and the image is still
-                    // re-saved unchanged.
-                    image.Save(_file.FullName);
+                    // Only the dates' own bytes are written back, so the picture is not re-encoded.
+                    // If neither tag exists, both stores fail silently and the file is still
+                    // written back unchanged.
+                    byte[] bytes = buffer.ToArray();
+                    foreach (PropertyItem property in image.PropertyItems)
+                    {
+                        if (property.Id == 36867 || property.Id == 36868)
+                        {
+                            StoreTagValue(bytes, property);
+                        }
+                    }
+                    File.WriteAllBytes(_file.FullName, bytes);
                     image.Dispose();
                 }
             }
@@ -197,7 +209,7 @@ namespace FFFileTime
             DateTime dt = new DateTime(1800, 1, 1);
             try
             {
-                dt = DateTime.ParseExact(str, "yyyy:MM:dd HH:mm:ss", null);
+                dt = DateTime.ParseExact(str, "yyyy:MM:dd HH:mm:ss", CultureInfo.InvariantCulture);
             }
             catch { }
             return dt;
@@ -208,10 +220,39 @@ namespace FFFileTime
             PropertyItem property = image.GetPropertyItem(propertyId);
             // EXIF stores dates as "yyyy:MM:dd HH:mm:ss" plus a NUL, e.g. "2015:06:01 14:30:00\0",
             // 20 bytes.
-            string str = date.ToString("yyyy:MM:dd HH:mm:ss") + "\0";
+            string str = date.ToString("yyyy:MM:dd HH:mm:ss", CultureInfo.InvariantCulture) + "\0";
             byte[] buffer = Encoding.UTF8.GetBytes(str);
             property.Value = buffer;
             image.SetPropertyItem(property);
+        }
+
+        // Writes an ASCII tag's value over the old one of the same length in the file's EXIF
+        // (JPEG) or TIFF bytes, found by the tag's directory entry: id, type, count, offset.
+        private static void StoreTagValue(byte[] file, PropertyItem property)
+        {
+            // A JPEG's EXIF block follows "Exif\0\0"; a TIFF file is one from its first byte.
+            int exif = Encoding.GetEncoding(28591).GetString(file).IndexOf("Exif\0\0", StringComparison.Ordinal);
+            int header = exif < 0 ? 0 : exif + 6;
+            bool little = file[header] == 'I';
+            for (int at = header + 8; at + 12 <= file.Length; at++)
+            {
+                if (ReadNumber(file, at, 2, little) == property.Id && ReadNumber(file, at + 2, 2, little) == property.Type
+                    && ReadNumber(file, at + 4, 4, little) == property.Len)
+                {
+                    Array.Copy(property.Value, 0, file, header + ReadNumber(file, at + 8, 4, little), property.Len);
+                    return;
+                }
+            }
+        }
+
+        private static long ReadNumber(byte[] file, int at, int size, bool little)
+        {
+            long number = 0;
+            for (int i = 0; i < size; i++)
+            {
+                number = number << 8 | file[at + (little ? size - 1 - i : i)];
+            }
+            return number;
         }
     }
 }

@@ -1,7 +1,10 @@
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -142,6 +145,29 @@ namespace FFFileTime
             Assert.Equal(old, File.GetLastWriteTime(Path.Combine(_dir, "original.jpg")));
             Assert.Equal(old, File.GetLastWriteTime(Path.Combine(_dir, "a.txt")));
             Assert.Equal("a.txt", File.ReadAllText(Path.Combine(_dir, "a.txt")));
+            Assert.Equal("2020.05.06 07:08:09", list.Items[0].SubItems[4].Text);
+            // Only the two dates' bytes change: the picture is not re-encoded.
+            Encoding latin1 = Encoding.GetEncoding(28591);
+            string expected = latin1.GetString(File.ReadAllBytes("original.jpg")).Replace("2015:06:01 14:30:00", "2020:05:06 07:08:09").Replace("2016:07:02 10:00:00", "2020:05:06 07:08:09");
+            Assert.Equal(expected, latin1.GetString(File.ReadAllBytes(Path.Combine(_dir, "original.jpg"))));
+        }
+
+        [Fact]
+        public void CaptureDatesKeepTheExifFormatInAnyCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("fi-FI");
+            try
+            {
+                string path = MakeFile("original.jpg", DateTime.Now);
+                Assert.Equal(new DateTime(2015, 6, 1, 14, 30, 0), new FileItem(path).ExifTime);
+                new FileItem(path).ExifTime = new DateTime(2020, 5, 6, 7, 8, 9);
+                Assert.Contains("2020:05:06 07:08:09", File.ReadAllText(path, Encoding.GetEncoding(28591)));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }
