@@ -221,8 +221,7 @@ namespace FFFileTime
             // EXIF stores dates as "yyyy:MM:dd HH:mm:ss" plus a NUL, e.g. "2015:06:01 14:30:00\0",
             // 20 bytes.
             string str = date.ToString("yyyy:MM:dd HH:mm:ss", CultureInfo.InvariantCulture) + "\0";
-            byte[] buffer = Encoding.UTF8.GetBytes(str);
-            property.Value = buffer;
+            property.Value = Encoding.UTF8.GetBytes(str);
             image.SetPropertyItem(property);
         }
 
