@@ -152,7 +152,7 @@ namespace FFFileTime
                 // Copy input file into memory 
                 do
                 {
-                    read = inputStream.Read(buf, 0, 1024);
+                    read = inputStream.Read(buf, 0, buf.Length);
                     if (read > 0)
                     {
                         buffer.Write(buf, 0, read);
